@@ -171,7 +171,9 @@ namespace XilinxUSBCable
 			{
 				// Every failure, including an empty folder or a folder that cannot be read, ends
 				// in this one message. The constructor does not catch it, so the form cannot be
-				// created without at least one plug-in.
+				// created without at least one plug-in. Its tray icon is removed here, as in
+				// MainForm_FormClosing.
+				notifyIcon1.Dispose();
 				throw new Exception("No plug-in DLLs found in the \\plugins directory.");
 			}
 		}
@@ -254,6 +256,9 @@ namespace XilinxUSBCable
 		{
 			// Close open devices.
 			this.CloseDevices();
+			// Remove the tray icon now: Mono's NotifyIcon is not added to components, and its
+			// finalizer would remove it at exit from the finalizer thread, which hangs or crashes.
+			notifyIcon1.Dispose();
 		}
 
 		// This event handler is called whenever the LOGSYS SwUSB bus device list is changed.
