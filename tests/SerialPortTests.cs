@@ -202,5 +202,17 @@ namespace Tests {
       Assert.Throws<ObjectDisposedException>(() => port.DtrState = true);
       port.Close();
     }
+
+    [Fact]
+    public void Close_ReturnsAfterTheEventThreadMetAnUnpluggedDevice() {
+      Thread eventThread = (Thread) typeof(SerialPort).GetField("eventThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(port);
+      devices.Unplug("b");
+      // The event thread ends on the failed device control, with nothing pending on its OVERLAPPED.
+      eventThread.Join(5000);
+      Thread closing = new Thread(port.Close) { IsBackground = true };
+      closing.Start();
+      Assert.True(closing.Join(5000));
+      Assert.False(eventThread.IsAlive);
+    }
   }
 }

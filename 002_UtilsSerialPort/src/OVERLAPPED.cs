@@ -23,6 +23,16 @@ namespace Utils.AsyncronousIO {
     }
 
     /// <summary>
+    /// Gets whether the I/O operation started with this structure is still pending, that is
+    /// whether its Internal member holds STATUS_PENDING.
+    /// </summary>
+    public bool IsPending {
+      get {
+        return Marshal.ReadIntPtr(unmanagedPointer) == (nint) 0x103;
+      }
+    }
+
+    /// <summary>
     /// Clears the structure and sets the event that is signaled when the operation completes.
     /// </summary>
     /// <param name="completionEvent">

@@ -2283,11 +2283,12 @@ namespace Utils.SerialPort {
         }
         catch (Exception) {
         }
-        // CancelIo returning nonzero means the handle may still have an operation that writes into
-        // this thread's OVERLAPPED and signals its event. Waiting on that event first keeps the
-        // structure from being freed while the driver can still use it. This matters most when the
-        // loop was left through the kill event with a wait-on-mask call still outstanding.
-        if (Win32API.CancelIo(serialPortHandle) != 0) {
+        // CancelIo succeeds also when nothing is pending, so the event is waited on only while this
+        // thread's OVERLAPPED still holds a pending operation, which signals the event once it is
+        // cancelled. Waiting first keeps the structure from being freed while the driver can still
+        // use it. This happens when the loop was left through the kill event with a wait-on-mask
+        // call still outstanding; after a failed call nothing is pending and the event stays unset.
+        if (Win32API.CancelIo(serialPortHandle) != 0 && overlapped.IsPending) {
           // The I/O operations are still pending on another thread, so we cannot free the 
           // overlapped structures until the I/O operations complete. 
           // We have to wait on, otherwise memory corruption could occur. 

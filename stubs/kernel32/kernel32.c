@@ -3,7 +3,8 @@
  * The ports are the \\.\COMn whose device files in the folder PNP_DEVICES hold
  * Interface={86e0d1e0-8089-11d0-9ce4-08003e301f73} and PortName=COMn. Each port is wired like a
  * loopback plug: what is written to it is received by it, RTS drives CTS, and DTR drives DSR, DCD
- * and RI. Every request completes at once; errors are Windows error codes in errno. */
+ * and RI. Every request completes at once; errors are Windows error codes in errno. A port whose
+ * device file is deleted is unplugged: its device controls fail, as a removed device's do. */
 #include <dirent.h>
 #include <errno.h>
 #include <pthread.h>
@@ -21,7 +22,7 @@
 
 enum { ERROR_INVALID_FUNCTION = 1, ERROR_FILE_NOT_FOUND = 2, ERROR_TOO_MANY_OPEN_FILES = 4,
   ERROR_INVALID_HANDLE = 6, ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122,
-  ERROR_OPERATION_ABORTED = 995, ERROR_NOT_FOUND = 1168 };
+  ERROR_OPERATION_ABORTED = 995, ERROR_DEVICE_REMOVED = 1617 };
 enum { SET_BAUD_RATE = 0x1b0004, SET_QUEUE_SIZE = 0x1b0008, SET_LINE_CONTROL = 0x1b000c,
   SET_TIMEOUTS = 0x1b001c, GET_TIMEOUTS = 0x1b0020, SET_DTR = 0x1b0024, CLR_DTR = 0x1b0028,
   SET_RTS = 0x1b0030, CLR_RTS = 0x1b0034, SET_WAIT_MASK = 0x1b0044, WAIT_ON_MASK = 0x1b0048,
@@ -55,6 +56,7 @@ typedef struct {
   uint32_t baud, handflow[4], timeouts[5], in_size, out_size, wait_mask, dtrrts, events, errors,
     aborts, rx_len;
   uint8_t line[3], chars[6], *rx;
+  char name[32];
 } port_t;
 
 static port_t ports[MAX_PORTS];
@@ -172,6 +174,7 @@ intptr_t CreateFileA(const char *name, uint32_t access, uint32_t share, void *se
   }
   memset(&ports[i], 0, sizeof ports[i]);
   ports[i].open = 1;
+  snprintf(ports[i].name, sizeof ports[i].name, "%s", name + 4);
   ports[i].baud = 9600;
   ports[i].line[2] = 8;
   ports[i].chars[4] = 0x11;
@@ -209,6 +212,8 @@ int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t in_size, 
   int error = 0;
   if (!port)
     return 0;
+  if (!port_present(port->name))
+    return leave(port, ERROR_DEVICE_REMOVED, 0, returned, overlapped);
   switch (code) {
   case SET_BAUD_RATE: error = take(in, in_size, &port->baud, 4); break;
   case GET_BAUD_RATE: error = give(out, out_size, &port->baud, 4, &count); break;
@@ -355,8 +360,11 @@ int GetOverlappedResult(intptr_t handle, uintptr_t *overlapped, uint32_t *transf
   return !overlapped[0];
 }
 
-/* Nothing is ever pending, so there is nothing to cancel. */
+/* Nothing is ever pending, so there is nothing to cancel; as on Windows, it succeeds on an open
+   handle all the same. */
 int CancelIo(intptr_t handle) {
-  errno = ERROR_NOT_FOUND;
-  return 0;
+  port_t *port = enter(handle);
+  if (!port)
+    return 0;
+  return leave(port, 0, 0, NULL, NULL);
 }
