@@ -779,10 +779,17 @@ namespace XilinxUSBCable
 					{
 					}
 
-					// Disable the JTAG function in the cable
+					// Disable the JTAG function in the cable. A failure to disable it is ignored,
+					// like the power switch above, so that the cable is still closed.
 					if(isJTAGEnabled == true)
 					{
-						this.DisableXilinxJTAG();
+						try
+						{
+							this.DisableXilinxJTAG();
+						}
+						catch(Exception)
+						{
+						}
 						isJTAGEnabled = false;
 					}
 
