@@ -21,12 +21,12 @@ case "$1" in
       done
     exit $status ;;
   example)
-    mono 002_UtilsSerialPort/example/bin/Debug/net48/SerialPortExample.exe ;;
+    mono Utils.SerialPort/example/bin/Debug/net48/SerialPortExample.exe ;;
   start)
     # The Run key that "Load at Windows startup" writes always exists on Windows.
     mkdir -p ~/.mono/registry/CurrentUser/software/microsoft/windows/currentversion/run
     shift
-    cd 001_XilinxUSBCable/src/bin/Debug/net48
+    cd XilinxUSBCable/src/bin/Debug/net48
     exec mono XilinxUSBCable.exe "$@" ;;
   *)
     echo "usage: ./run.sh test|example|start [options]" >&2
