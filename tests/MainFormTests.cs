@@ -198,7 +198,7 @@ namespace Tests
 		{
 			Start();
 			ToolStripMenuItem buses = Item("swusbToolStripMenuItem");
-			ToolStripMenuItem cables = Item("devableToolStripMenuItem");
+			ToolStripMenuItem cables = Item("devcableToolStripMenuItem");
 			Assert.Equal(new[] { "1. Bus (ver.: 2.1)" }, Texts(buses));
 			Assert.Equal(new[] { "1. Cable" }, Texts(cables));
 			Assert.True(Item("openToolStripMenuItem").Enabled);

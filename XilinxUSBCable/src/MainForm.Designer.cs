@@ -20,7 +20,7 @@ namespace XilinxUSBCable
 			this.notifyIcon1 = new System.Windows.Forms.NotifyIcon(this.components);
 			this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
 			this.swusbToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.devableToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+			this.devcableToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.openToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.closeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.powerToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -52,7 +52,7 @@ namespace XilinxUSBCable
 			// 
 			this.contextMenuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
 				this.swusbToolStripMenuItem,
-				this.devableToolStripMenuItem,
+				this.devcableToolStripMenuItem,
 				this.openToolStripMenuItem,
 				this.closeToolStripMenuItem,
 				this.powerToolStripMenuItem,
@@ -83,12 +83,12 @@ namespace XilinxUSBCable
 			this.swusbToolStripMenuItem.Text = "LOGSYS SwUSB bus devices";
 			this.swusbToolStripMenuItem.DropDownItemClicked += new System.Windows.Forms.ToolStripItemClickedEventHandler(this.DropDownItemClickedEventHandler);
 			// 
-			// devableToolStripMenuItem
+			// devcableToolStripMenuItem
 			// 
-			this.devableToolStripMenuItem.Name = "devableToolStripMenuItem";
-			this.devableToolStripMenuItem.Size = new System.Drawing.Size(225, 22);
-			this.devableToolStripMenuItem.Text = "LOGSYS development cables";
-			this.devableToolStripMenuItem.DropDownItemClicked += new System.Windows.Forms.ToolStripItemClickedEventHandler(this.DropDownItemClickedEventHandler);
+			this.devcableToolStripMenuItem.Name = "devcableToolStripMenuItem";
+			this.devcableToolStripMenuItem.Size = new System.Drawing.Size(225, 22);
+			this.devcableToolStripMenuItem.Text = "LOGSYS development cables";
+			this.devcableToolStripMenuItem.DropDownItemClicked += new System.Windows.Forms.ToolStripItemClickedEventHandler(this.DropDownItemClickedEventHandler);
 			// 
 			// openToolStripMenuItem
 			// 
@@ -232,7 +232,7 @@ namespace XilinxUSBCable
 		private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
 		private System.Windows.Forms.ToolStripMenuItem aboutToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
-		private System.Windows.Forms.ToolStripMenuItem devableToolStripMenuItem;
+		private System.Windows.Forms.ToolStripMenuItem devcableToolStripMenuItem;
 		private System.Windows.Forms.ToolStripMenuItem swusbToolStripMenuItem;
 		private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
 		private System.Windows.Forms.ToolStripMenuItem startupToolStripMenuItem;

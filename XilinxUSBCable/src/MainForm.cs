@@ -72,7 +72,7 @@ namespace XilinxUSBCable
 			// Prevent closing the context menu if a user selects a device.
 			swusbToolStripMenuItem.DropDown.Closing += new ToolStripDropDownClosingEventHandler(ContextMenuStripClosingEventHandler);
 			// Each device submenu stays open while items are clicked, just like the root menu.
-			devableToolStripMenuItem.DropDown.Closing += new ToolStripDropDownClosingEventHandler(ContextMenuStripClosingEventHandler);
+			devcableToolStripMenuItem.DropDown.Closing += new ToolStripDropDownClosingEventHandler(ContextMenuStripClosingEventHandler);
 			iseToolStripMenuItem.DropDown.Closing += new ToolStripDropDownClosingEventHandler(ContextMenuStripClosingEventHandler);
 			usbportToolStripMenuItem.DropDown.Closing += new ToolStripDropDownClosingEventHandler(ContextMenuStripClosingEventHandler);
 
@@ -347,7 +347,7 @@ namespace XilinxUSBCable
 				selectedSwUSBBusDeviceMenuItem = menuItem;
 
 				// If we have devices in all 2 lists, we enable the Open menu item.
-				if(devableToolStripMenuItem.DropDownItems.Count > 0)
+				if(devcableToolStripMenuItem.DropDownItems.Count > 0)
 				{
 					if(isOpened == false)
 					{
@@ -374,10 +374,10 @@ namespace XilinxUSBCable
 		private void UpdateLogsysDevCableList()
 		{
 			// Force a closure of the submenu.
-			devableToolStripMenuItem.HideDropDown();
+			devcableToolStripMenuItem.HideDropDown();
 
 			// Clear the submenu.
-			devableToolStripMenuItem.DropDownItems.Clear();
+			devcableToolStripMenuItem.DropDownItems.Clear();
 
 			ToolStripMenuItem menuItem;
 			string text;
@@ -391,21 +391,21 @@ namespace XilinxUSBCable
 				text = i.ToString() + ". " + device.ProductName;
 				menuItem.CheckOnClick = false;
 				menuItem.Text = text;
-				data = new MenuItemData(i-1, text, devableToolStripMenuItem);
+				data = new MenuItemData(i-1, text, devcableToolStripMenuItem);
 				menuItem.Tag = data;
-				devableToolStripMenuItem.DropDownItems.Add(menuItem);
+				devcableToolStripMenuItem.DropDownItems.Add(menuItem);
 				i++;
 			}
 
-			if(devableToolStripMenuItem.DropDownItems.Count > 0)
+			if(devcableToolStripMenuItem.DropDownItems.Count > 0)
 			{
 				// Determine the menu item to be select automatically.
-				devableToolStripMenuItem.Enabled = true;
-				menuItem = (ToolStripMenuItem)devableToolStripMenuItem.DropDownItems[0];
+				devcableToolStripMenuItem.Enabled = true;
+				menuItem = (ToolStripMenuItem)devcableToolStripMenuItem.DropDownItems[0];
 				if(selectedDevcableMenuItem != null)
 				{
 					// Check if the previously selected item was not detached. If so, select it automatically.
-					foreach(ToolStripItem item in devableToolStripMenuItem.DropDownItems)
+					foreach(ToolStripItem item in devcableToolStripMenuItem.DropDownItems)
 					{
 						data = (MenuItemData)item.Tag;
 						// Items are matched by display text, as in the SwUSB list, so the position
@@ -438,7 +438,7 @@ namespace XilinxUSBCable
 			}
 			else
 			{
-				devableToolStripMenuItem.Enabled = false;
+				devcableToolStripMenuItem.Enabled = false;
 				selectedDevcableMenuItem = null;
 				openToolStripMenuItem.Enabled = false;
 				closeToolStripMenuItem.Enabled = false;
@@ -640,7 +640,7 @@ namespace XilinxUSBCable
 				this.SelectMenuItem(menuItem, selectedSwUSBBusDeviceMenuItem);
 				selectedSwUSBBusDeviceMenuItem = menuItem;
 			}
-			else if((data.Parent == devableToolStripMenuItem) && (isOpened == false))
+			else if((data.Parent == devcableToolStripMenuItem) && (isOpened == false))
 			{
 				this.SelectMenuItem(menuItem, selectedDevcableMenuItem);
 				selectedDevcableMenuItem = menuItem;
@@ -808,7 +808,7 @@ namespace XilinxUSBCable
 				powerToolStripMenuItem.Enabled = false;
 				powerToolStripMenuItem.Checked = false;
 
-				if((swusbToolStripMenuItem.DropDownItems.Count > 0) && (devableToolStripMenuItem.DropDownItems.Count > 0))
+				if((swusbToolStripMenuItem.DropDownItems.Count > 0) && (devcableToolStripMenuItem.DropDownItems.Count > 0))
 				{
 					closeToolStripMenuItem.Enabled = false;
 					openToolStripMenuItem.Enabled = true;
