@@ -2124,7 +2124,7 @@ namespace Utils.SerialPort {
     /// <summary>
     /// This follows the same close check and delegate copy as OnDataReceived.
     /// </summary>
-    private void OnPinChganged(object state) {
+    private void OnPinChanged(object state) {
       if (isDisposed != 0 || !isOpened) {
         return;
       }
@@ -2136,12 +2136,12 @@ namespace Utils.SerialPort {
       }
     }
 
-    private void OnPinChganged(SerialPinChange pinChange) {
+    private void OnPinChanged(SerialPinChange pinChange) {
       if (synchronizationContext != null) {
-        synchronizationContext.Post(OnPinChganged, pinChange);
+        synchronizationContext.Post(OnPinChanged, pinChange);
       }
       else {
-        OnPinChganged((object) pinChange);
+        OnPinChanged((object) pinChange);
       }
     }
     #endregion
@@ -2207,16 +2207,16 @@ namespace Utils.SerialPort {
             // BytesInRxBuffer, since the last event. These are OR-ed in and the cache is cleared
             // under the lock, so each error bit is reported once and none is lost between a poll
             // and this event.
-            SerialError seriaErrors = serialStatus.Errors;
+            SerialError serialErrors = serialStatus.Errors;
             try {
               Monitor.Enter(threadLockObject);
-              seriaErrors = seriaErrors | serialPortErrors;
+              serialErrors = serialErrors | serialPortErrors;
               serialPortErrors = SerialError.None;
             }
             finally {
               Monitor.Exit(threadLockObject);
             }
-            OnErrorReceived(seriaErrors);
+            OnErrorReceived(serialErrors);
           }
           // Several pin bits can arrive in one wait result, so they are combined into one
           // PinChanged notification rather than raised one by one. The carrier-detect line is
@@ -2238,7 +2238,7 @@ namespace Utils.SerialPort {
             if ((eventData & NativeEvent.EV_BREAK) != 0) {
               pinChange = pinChange | SerialPinChange.Break;
             }
-            OnPinChganged(pinChange);
+            OnPinChanged(pinChange);
           }
           // DataReceived is raised only when the queued byte count reaches the threshold. For
           // example, with a threshold of 4 and 3 bytes queued, nothing is raised until a later
