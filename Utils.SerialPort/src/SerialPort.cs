@@ -319,11 +319,10 @@ namespace Utils.SerialPort {
             overlapped = new OVERLAPPED();
             overlappedResetEvent = new ManualResetEvent(false);
             uint flags = 0x0f;
-            const uint ioctlCode = 0x1b004c;
             // This purge runs after the event thread has stopped and before the handle is closed.
             // It uses the low-level overload directly, with its own OVERLAPPED and a single-event
-            // array. The flag value and control code are passed as given.
-            DeviceIoControlUint(ioctlCode, ref flags, true, overlapped, new EventWaitHandle[] { overlappedResetEvent }, 0, "Unable to execute the purge operation.");
+            // array. The flags 0x0f abort and clear both directions.
+            DeviceIoControlUint((uint) NativeDeviceIoId.IOCTL_SERIAL_PURGE, ref flags, true, overlapped, new EventWaitHandle[] { overlappedResetEvent }, 0, "Unable to execute the purge operation.");
           }
           catch (System.Exception) {
             // Even if an exception has occurred, the serial port has to be closed, the unmanaged data released etc.
@@ -1258,7 +1257,7 @@ namespace Utils.SerialPort {
         transferContext.Dispose();
         return;
       }
-      completedCallback((IAsyncResult) transferContext);
+      completedCallback(transferContext);
     }
     #endregion
 
