@@ -829,19 +829,19 @@ namespace XilinxUSBCable
 		private void SwitchPower(bool enable)
 		{
 			// wValue 1 turns power on and 0 turns it off. Request 2 carries no data stage.
-			ushort wValue = (ushort)0;
+			ushort wValue = 0;
 			if(enable == true)
 			{
-				wValue = (ushort)1;
+				wValue = 1;
 			}
 
-			ep0Transfer.EndpointAddress = (byte)0;
+			ep0Transfer.EndpointAddress = 0;
 			ep0Transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
 			ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
 			ep0Transfer.SetupPacket.Recipient = Recipient.Device;
-			ep0Transfer.SetupPacket.bRequest = (byte)2;
+			ep0Transfer.SetupPacket.bRequest = 2;
 			ep0Transfer.SetupPacket.wValue = wValue;
-			ep0Transfer.SetupPacket.wIndex = (ushort)0;
+			ep0Transfer.SetupPacket.wIndex = 0;
 			ep0.TransferData(null, 0, 0, ep0Transfer, 500);
 
 			// Any result other than Succeeded is turned into an exception, which the caller
@@ -858,13 +858,13 @@ namespace XilinxUSBCable
 			byte[] buff = new Byte[2];
 
 			// Enable JTAG.
-			ep0Transfer.EndpointAddress = (byte)0;
+			ep0Transfer.EndpointAddress = 0;
 			ep0Transfer.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
 			ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
 			ep0Transfer.SetupPacket.Recipient = Recipient.Device;
-			ep0Transfer.SetupPacket.bRequest = (byte)0x10;
-			ep0Transfer.SetupPacket.wValue = (ushort)0x06;
-			ep0Transfer.SetupPacket.wIndex = (ushort)0;
+			ep0Transfer.SetupPacket.bRequest = 0x10;
+			ep0Transfer.SetupPacket.wValue = 0x06;
+			ep0Transfer.SetupPacket.wIndex = 0;
 			ep0.TransferData(buff, 0, 1, ep0Transfer, 1000);
 			// The enable request reads one byte back, and a zero in that byte counts as refusal
 			// even when the transfer itself reported no error.
@@ -877,13 +877,13 @@ namespace XilinxUSBCable
 			Thread.Sleep(2);
 
 			// Check if JTAG is enabled.
-			ep0Transfer.EndpointAddress = (byte)0;
+			ep0Transfer.EndpointAddress = 0;
 			ep0Transfer.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
 			ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
 			ep0Transfer.SetupPacket.Recipient = Recipient.Device;
-			ep0Transfer.SetupPacket.bRequest = (byte)0x03;
-			ep0Transfer.SetupPacket.wValue = (ushort)0x00;
-			ep0Transfer.SetupPacket.wIndex = (ushort)0;
+			ep0Transfer.SetupPacket.bRequest = 0x03;
+			ep0Transfer.SetupPacket.wValue = 0x00;
+			ep0Transfer.SetupPacket.wIndex = 0;
 			ep0.TransferData(buff, 0, buff.Length, ep0Transfer, 1000);
 			if(ep0Transfer.TransferState != USBTransferState.Succeeded)
 			{
@@ -904,13 +904,13 @@ namespace XilinxUSBCable
 			byte[] buff = new Byte[2];
 
 			// Disable JTAG.
-			ep0Transfer.EndpointAddress = (byte)0;
+			ep0Transfer.EndpointAddress = 0;
 			ep0Transfer.SetupPacket.Direction = USBTransferDirection.HostToDevice;
 			ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
 			ep0Transfer.SetupPacket.Recipient = Recipient.Device;
-			ep0Transfer.SetupPacket.bRequest = (byte)0x11;
-			ep0Transfer.SetupPacket.wValue = (ushort)0x00;
-			ep0Transfer.SetupPacket.wIndex = (ushort)0;
+			ep0Transfer.SetupPacket.bRequest = 0x11;
+			ep0Transfer.SetupPacket.wValue = 0x00;
+			ep0Transfer.SetupPacket.wIndex = 0;
 			ep0.TransferData(null, 0, 0, ep0Transfer, 1000);
 			// A failed transfer here returns instead of throwing, so CloseDevices still goes on to
 			// close the cable when the device has already gone away.
@@ -923,13 +923,13 @@ namespace XilinxUSBCable
 			Thread.Sleep(2);
 
 			// Check if JTAG is disabled.
-			ep0Transfer.EndpointAddress = (byte)0;
+			ep0Transfer.EndpointAddress = 0;
 			ep0Transfer.SetupPacket.Direction = USBTransferDirection.DeviceToHost;
 			ep0Transfer.SetupPacket.RequestType = USBRequestType.Vendor;
 			ep0Transfer.SetupPacket.Recipient = Recipient.Device;
-			ep0Transfer.SetupPacket.bRequest = (byte)0x03;
-			ep0Transfer.SetupPacket.wValue = (ushort)0x00;
-			ep0Transfer.SetupPacket.wIndex = (ushort)0;
+			ep0Transfer.SetupPacket.bRequest = 0x03;
+			ep0Transfer.SetupPacket.wValue = 0x00;
+			ep0Transfer.SetupPacket.wIndex = 0;
 			ep0.TransferData(buff, 0, buff.Length, ep0Transfer, 1000);
 			if(ep0Transfer.TransferState != USBTransferState.Succeeded)
 			{
